@@ -19,7 +19,7 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
         public string StreamTemplate { get; set; }
         public bool SkipSendMail { get; set; }
         /// <summary>
-        /// UnknownEvent here means no parent, as GetChilds treats it.
+        /// Root here means no parent, as GetChilds treats it.
         /// </summary>
         public EventTypeCommon ParentEvent { get; set; }
     }

@@ -79,7 +79,7 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
             var res = new List<EventTypeCommon>();
             foreach (EventTypeCommon v in Enum.GetValues(typeof(EventTypeCommon)))
             {
-                if (v.GetParent() != EventTypeCommon.UnknownEvent && 
+                if (v.GetParent() != EventTypeCommon.Root && 
                     v.GetParent().GetGuid() == p.GetGuid())
                 {
                     res.Add(v);

@@ -6,6 +6,7 @@ using Melnotro.DxpAppServer.NotificationsCommon.Data;
 using Melnotro.NetConfiguration.Classes;
 using FirebirdSql.Data.FirebirdClient;
 using Newtonsoft.Json;
+using Npgsql;
 using Oracle.DataAccess.Client;
 
 namespace Melnotro.DxpAppServer.NotificationsCommon
@@ -52,6 +53,7 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
 			switch (AppsServerConfigWrapper.Instance.DbType)
 			{
 				case DatabaseType.Firebird:
+				case DatabaseType.Postgres:
 					// Inserts one row for each follow record whose object is the object itself or
 					// its parent. The parameter prefix here is '@', so parameter names from
 					// GetDbParameter must match it.
@@ -90,6 +92,8 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
 					return new FbParameter(name, value);
 				case DatabaseType.Oracle:
 					return new OracleParameter(name, value);
+				case DatabaseType.Postgres:
+					return new NpgsqlParameter(name, value);
 				default:
 					throw new Exception(String.Format("Unknown database type '{0}' in config file",
 						AppsServerConfigWrapper.Instance.DbType));

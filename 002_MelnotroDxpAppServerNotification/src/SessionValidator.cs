@@ -22,16 +22,16 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
 				var client = new IDSClient(AppsServerConfigWrapper.Instance.IndetityServiceUrl);
 				if (!String.IsNullOrEmpty(sessionId))
 				{
-					// Any exception from validation counts as an expired session. Errors thrown by
-					// the new login are not caught and reach the caller.
+					// An unknown session (null) or any exception from validation counts as an
+					// expired session. Errors thrown by the new login are not caught and reach the
+					// caller.
 					try
 					{
-						client.ValidateSession(sessionId, "");
-						return sessionId;
+						if (client.ValidateSession(sessionId, "") != null)
+							return sessionId;
 					}
 					catch (Exception)
 					{
-						return TryGetSessionId(client);
 					}
 				}
 				return TryGetSessionId(client);

@@ -1,0 +1,95 @@
+-- The tables that the notification service and its plugins read or write, for PostgreSQL.
+-- Names are unquoted, so PostgreSQL folds them to lower case.
+
+CREATE FUNCTION gen_uuid() RETURNS uuid AS 'SELECT gen_random_uuid()' LANGUAGE sql;
+CREATE FUNCTION uuid_to_char(uuid) RETURNS varchar AS 'SELECT upper($1::text)' LANGUAGE sql;
+
+CREATE TABLE IDS_USER (
+    GUID varchar(36) PRIMARY KEY,
+    USERNAME varchar(160),
+    PASSWORD varchar(160),
+    FIRSTNAME varchar(160),
+    LASTNAME varchar(160),
+    EMAIL varchar(160),
+    ACTIVE integer NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IDS_GROUPMEMBERSHIP (
+    USERGUID varchar(36) NOT NULL,
+    GROUPGUID varchar(36) NOT NULL,
+    ACTIVE integer NOT NULL DEFAULT 1
+);
+
+CREATE TABLE NTF_FOLLOW (
+    GUID varchar(36) PRIMARY KEY,
+    USERGUID varchar(36) NOT NULL,
+    OBJECTKIND varchar(36) NOT NULL,
+    OBJECTGUID varchar(36) NOT NULL
+);
+
+CREATE TABLE NTF_MESSAGE (
+    GUID varchar(36) PRIMARY KEY,
+    EVENTSOURCEID varchar(36) NOT NULL,
+    CREATEDAT timestamp NOT NULL,
+    CREATEDBYGUID varchar(36) NOT NULL,
+    TEXT text NOT NULL,
+    OBJECTGUID varchar(36) NOT NULL
+);
+
+CREATE TABLE NTF_NOTIFICATIONS (
+    GUID varchar(36) PRIMARY KEY,
+    USERGUID varchar(36) NOT NULL,
+    MESSAGEGUID varchar(36) NOT NULL,
+    EMAILSENT integer NOT NULL,
+    MESSAGEREAD integer NOT NULL DEFAULT 0,
+    SENTTIME timestamp,
+    ARCHIVED integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE VCS_REPOSITORY (
+    GUID varchar(36) PRIMARY KEY,
+    HRID varchar(160) NOT NULL,
+    ISEXTERNAL integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE PJS_PROJECT (
+    GUID varchar(36) PRIMARY KEY,
+    HRID varchar(160),
+    DESCRIPTION text,
+    REPOSITORYGUID varchar(36),
+    REPOSITORYPATH varchar(1000),
+    ISACTIVE integer NOT NULL DEFAULT 1
+);
+
+CREATE TABLE ALU_ITEM (
+    GUID varchar(36) PRIMARY KEY,
+    HRID varchar(160) NOT NULL,
+    CONTENTTYPEGUID varchar(36) NOT NULL,
+    FOLDERGUID varchar(36) NOT NULL
+);
+
+CREATE TABLE ALU_ITEMREVISION (
+    GUID varchar(36) PRIMARY KEY,
+    HRID varchar(160) NOT NULL,
+    ITEMGUID varchar(36) NOT NULL
+);
+
+CREATE TABLE ALU_ITEMREVISIONPARAMETER (
+    GUID varchar(36) PRIMARY KEY,
+    HRID varchar(160) NOT NULL,
+    PARAMETERVALUE varchar(256),
+    ITEMREVISIONGUID varchar(36) NOT NULL
+);
+
+CREATE TABLE ALU_LIFECYCLESTATE (
+    GUID varchar(36) PRIMARY KEY,
+    HRID varchar(160) NOT NULL,
+    ISINITIALSTATE integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ALU_LIFECYCLESTATETRANSITION (
+    GUID varchar(36) PRIMARY KEY,
+    HRID varchar(160) NOT NULL,
+    LIFECYCLESTATEBEFOREGUID varchar(36) NOT NULL,
+    LIFECYCLESTATEAFTERGUID varchar(36) NOT NULL
+);

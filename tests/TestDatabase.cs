@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using Melnotro.NetConfiguration.Classes;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Rows for the tests, written and read with parameterized SQL on the configured database.
+    /// </summary>
+    public static class TestDatabase
+    {
+        public static string NewGuid()
+        {
+            return Guid.NewGuid().ToString().ToUpper();
+        }
+
+        public static void Execute(string sql, params object[] values)
+        {
+            Query(sql, values);
+        }
+
+        /// <returns>every row, each as its column values</returns>
+        public static List<object[]> Query(string sql, params object[] values)
+        {
+            var rows = new List<object[]>();
+            using (var connection = AppsServerConfigWrapper.Instance.CreateConnection(true))
+            using (var command = connection.CreateCommand())
+            {
+                connection.Open();
+                command.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                {
+                    var parameter = command.CreateParameter();
+                    parameter.ParameterName = "p" + i;
+                    parameter.Value = values[i];
+                    command.Parameters.Add(parameter);
+                }
+                using (var reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        var row = new object[reader.FieldCount];
+                        reader.GetValues(row);
+                        rows.Add(row);
+                    }
+                }
+            }
+            return rows;
+        }
+
+        public static string AddUser(string userName)
+        {
+            var guid = NewGuid();
+            Execute("INSERT INTO IDS_USER (GUID, USERNAME, FIRSTNAME, LASTNAME, EMAIL) VALUES (@p0, @p1, @p1, 'Tester', @p2)",
+                guid, userName, userName + "@example.com");
+            return guid;
+        }
+
+        public static void AddFollow(string userGuid, string objectGuid)
+        {
+            Execute("INSERT INTO NTF_FOLLOW (GUID, USERGUID, OBJECTKIND, OBJECTGUID) VALUES (@p0, @p1, 'KIND', @p2)",
+                NewGuid(), userGuid, objectGuid);
+        }
+
+        /// <returns>the users notified of the message, with EMAILSENT</returns>
+        public static Dictionary<string, int> NotifiedUsers(string messageGuid)
+        {
+            var users = new Dictionary<string, int>();
+            foreach (var row in Query("SELECT USERGUID, EMAILSENT FROM NTF_NOTIFICATIONS WHERE MESSAGEGUID = @p0", messageGuid))
+            {
+                users.Add((string)row[0], (int)row[1]);
+            }
+            return users;
+        }
+
+        /// <summary>
+        /// The system user that SessionValidator signs in as.
+        /// </summary>
+        public static void EnsureSystemUser()
+        {
+            var name = AppsServerConfigWrapper.Instance.SystemUserName;
+            if (Query("SELECT 1 FROM IDS_USER WHERE USERNAME = @p0", name).Count == 0)
+            {
+                AddUser(name);
+            }
+        }
+    }
+}
