@@ -54,6 +54,16 @@ namespace Melnotro.NetConfiguration.Classes
         public string CheckMailIntervalInMs { get; set; }
         public string CheckNotificationsIntervalInMs { get; set; }
         public string LogFolder { get; set; }
+        public string EmailFrom { get; set; }
+        public string AmazonAccessKey { get; set; }
+        public string AmazonSecretKey { get; set; }
+        public string SmtpHost { get; set; }
+        public int SmtpPort { get; set; }
+        public string SmtpUserName { get; set; }
+        public string SmtpPassword { get; set; }
+        public bool SmtpEnableSsl { get; set; }
+        public string SmtpPickUpDirectory { get; set; }
+        public string SmtpSettingsXmlPath { get; set; }
 
         /// <summary>
         /// A new, closed connection for DbType; pooling turns the provider's connection pool on or

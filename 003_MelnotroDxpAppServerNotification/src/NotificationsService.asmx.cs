@@ -54,7 +54,7 @@ namespace Melnotro.DxpAppServer.NotificationsService
         public void RemoveNotifications(string sessionId, string notificationGuids)
         {
             var notificationsManager = new NotificationsManager(sessionId);
-            notificationsManager.MarkNotificationsAsRead(notificationGuids);
+            notificationsManager.RemoveNotifications(notificationGuids);
         }
     }
 }

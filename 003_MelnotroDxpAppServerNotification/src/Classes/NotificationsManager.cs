@@ -4,6 +4,9 @@ using System.Linq;
 using System.Text;
 using Melnotro.DxpAppServer.NotificationsCommon;
 using Melnotro.DxpAppServer.NotificationsCommon.Data;
+using Melnotro.DxpAppServer.NotificationsService.Classes.DTO;
+using Melnotro.DxpAppServer.NotificationsService.Classes.Mail;
+using Melnotro.DxpAppServer.NotificationsService.Classes.TemplateContext;
 using Melnotro.DxpAppServer.NotificationsService.Data;
 using Melnotro.NetConfiguration.Classes;
 using Melnotro.Sdk.DxpAppServer;
@@ -138,7 +141,7 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
                 else
                 {
                     var eventType = NotificationsCommonUtils.GetEventTypeByGuid(eventSourceId);
-                    if (eventType == EventTypeCommon.All)
+                    if (eventType == EventTypeCommon.Unread)
                     {
                         result = list.Count(m => m.MessageRead == 0);
                     }
@@ -149,6 +152,49 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
                 }
             }
             return result;
+        }
+
+        public List<NotificationItem> GetNotifications(ref NotificationsSearchParams searchParams)
+        {
+            using (var dataContext = GetDataContext())
+            {
+                var query = from mes in dataContext.Messages
+                            join notif in dataContext.Notifications on mes.Guid equals notif.MessageGuid
+                            where notif.UserGuid == _user.UserId && notif.Archived == 0
+                            select new { mes, notif };
+
+                var eventSourceId = searchParams.EventSourceId;
+                if (!string.IsNullOrEmpty(eventSourceId))
+                {
+                    if (NotificationsCommonUtils.GetEventTypeByGuid(eventSourceId) == EventTypeCommon.Unread)
+                    {
+                        query = query.Where(m => m.notif.MessageRead == 0);
+                    }
+                    else
+                    {
+                        query = query.Where(m => m.mes.EventSourceId == eventSourceId);
+                    }
+                }
+
+                searchParams.TotalCount = query.Count();
+                var page = query.OrderByDescending(m => m.mes.CreatedAt).ThenBy(m => m.notif.Guid).AsQueryable();
+                if (searchParams.PageSize > 0)
+                {
+                    page = page.Skip(searchParams.PageIndex * searchParams.PageSize).Take(searchParams.PageSize);
+                }
+
+                return page.ToList().Select(m => new NotificationItem
+                    {
+                        Guid = m.notif.Guid,
+                        MessageGuid = m.mes.Guid,
+                        EventSourceId = m.mes.EventSourceId,
+                        ObjectGuid = m.mes.ObjectGuid,
+                        CreatedByGuid = m.mes.CreatedByGuid,
+                        CreatedAt = m.mes.CreatedAt,
+                        MessageRead = m.notif.MessageRead,
+                        Text = GetStreamMessage(m.mes.EventSourceId, m.mes.Text)
+                    }).ToList();
+            }
         }
 
         public void MarkNotificationsAsRead(string notificationGuids)
@@ -187,6 +233,60 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
             }
         }
 
+        /// <summary>
+        /// Mails each notification not yet mailed to its user, rendered by its event's templates,
+        /// and marks it sent; an event that skips mail is marked sent without one.
+        /// </summary>
+        public static void SendEmails()
+        {
+            try
+            {
+                var config = AppsServerConfigWrapper.Instance;
+                var mail = !string.IsNullOrEmpty(config.AmazonAccessKey)
+                    ? Mail.Mail.CreateAmazonSimpleMail(config.EmailFrom, config.AmazonAccessKey, config.AmazonSecretKey)
+                    : Mail.Mail.CreateSmtp(new MailSettings
+                    {
+                        EmailFrom = config.EmailFrom,
+                        DeliveryMethod = string.IsNullOrEmpty(config.SmtpPickUpDirectory)
+                            ? MailDeliveryMethod.Network
+                            : MailDeliveryMethod.SpecifiedPickupDirectory,
+                        Host = config.SmtpHost,
+                        Port = config.SmtpPort,
+                        UserName = config.SmtpUserName,
+                        Password = config.SmtpPassword,
+                        EnableSsl = config.SmtpEnableSsl,
+                        PickUpDirectory = config.SmtpPickUpDirectory,
+                        XmlSettingPath = config.SmtpSettingsXmlPath
+                    });
+
+                using (var dataContext = GetDataContext())
+                {
+                    var unsent = (from notif in dataContext.Notifications
+                                  join mes in dataContext.Messages on notif.MessageGuid equals mes.Guid
+                                  join user in dataContext.Users on notif.UserGuid equals user.Guid
+                                  where notif.EmailSent == 0
+                                  select new { notif, mes.EventSourceId, mes.Text, user }).ToList();
+
+                    foreach (var m in unsent)
+                    {
+                        if (NotificationsCommonUtils.GetEventTypeByGuid(m.EventSourceId).GetSkipSendMail() ||
+                            mail.SendMail(m.EventSourceId, config.WebServiceUrl,
+                                new TemplateContextAccount { FirstName = m.user.FirstName, LastName = m.user.LastName, Email = m.user.Email },
+                                JsonConvert.DeserializeObject<Dictionary<string, string>>(m.Text)))
+                        {
+                            m.notif.EmailSent = 1;
+                            m.notif.SentTime = DateTime.UtcNow;
+                            dataContext.SaveChanges();
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                NLogHelper.Error(ex);
+            }
+        }
+
         #endregion
 
         #region Stream helpers
@@ -222,10 +322,10 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
             var sb = new StringBuilder(template);
             switch (currentEventType)
             {
-                case EventTypeCommon.RevisionChanged:
-                case EventTypeCommon.ItemRevisionsListChanged:
-                case EventTypeCommon.CreateRevision:
-                case EventTypeCommon.NewFilesCheckin:
+                case EventTypeCommon.ProjectCreate:
+                case EventTypeCommon.ProjectUpdate:
+                case EventTypeCommon.ProjectRelease:
+                case EventTypeCommon.ProjectCommits:
                     //BaseUri
                     sb.Replace(string.Format(@"{{{0}}}", "BaseUri"), baseUri);
                     sb.Replace(string.Format(@"{{{0}}}", ParameterNames.ProjectGuid), parameters[ParameterNames.ProjectGuid]);
@@ -233,12 +333,12 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
                     TryReplaceCreatorNote(sb, parameters);
                     break;
 
-                case EventTypeCommon.ProjectCreated:
+                case EventTypeCommon.ProjectDelete:
                     sb.Replace(string.Format(@"{{{0}}}", ParameterNames.ProjectHrid), parameters[ParameterNames.ProjectHrid]);
                     break;
 
-                case EventTypeCommon.LifeCycleChanged:
-                case EventTypeCommon.ItemLifeCycleChanged:
+                case EventTypeCommon.ProjectRevisionStateChange:
+                case EventTypeCommon.ComponentRevisionStateChange:
                     TryReplaceRevisionWebLink(sb, parameters);
                     sb.Replace(string.Format(@"{{{0}}}", ParameterNames.LifeCycleStateBefore),
                                parameters[ParameterNames.LifeCycleStateBefore]);
@@ -246,7 +346,7 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
                                parameters[ParameterNames.LifeCycleStateAfter]);
                     break;
 
-                case EventTypeCommon.ItemRevisionVaulted:
+                case EventTypeCommon.ComponentRelease:
                     //BaseUri
                     sb.Replace(string.Format(@"{{{0}}}", "BaseUri"), baseUri);
                     sb.Replace(string.Format(@"{{{0}}}", ParameterNames.ItemGuid),
@@ -255,17 +355,17 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
                                parameters[ParameterNames.ItemHrid]);
                     break;
 
-                case EventTypeCommon.RemoveItemRevision:
+                case EventTypeCommon.ComponentDelete:
                     TryReplaceDeleteComponent(sb, parameters);
                     TryReplaceCreatorNote(sb, parameters);
                     break;
 
-                case EventTypeCommon.ParameterSourceChanged:
-                case EventTypeCommon.PartnerSourceChanged:
-                case EventTypeCommon.DetailSourceChanged:
-                case EventTypeCommon.ComponentLinkChanged:
-                case EventTypeCommon.ModelLinkChanged:
-                case EventTypeCommon.DocumentLinkChanged:
+                case EventTypeCommon.LifecycleApprovalRequestCreate:
+                case EventTypeCommon.LifecycleApprovalRequestAssigneChange:
+                case EventTypeCommon.LifecycleApprovalRequestReject:
+                case EventTypeCommon.LifecycleApprovalRequestComplete:
+                case EventTypeCommon.LifecycleApprovalRequestCancel:
+                case EventTypeCommon.LifecycleApprovalRequestRemind:
                     TryReplaceItemWebLink(sb, parameters);
                     TryReplaceCreatorNote(sb, parameters);
                     break;
@@ -274,7 +374,7 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
                     return string.Format("{0}: event type not supported", currentEventType.GetHrid());
             }
 
-            if (currentEventType == EventTypeCommon.NewFilesCheckin)
+            if (currentEventType == EventTypeCommon.ProjectCommits)
             {
                 sb.Append(GetFilesInfoByXml(parameters[ParameterNames.CommaSeparatedFiles]));
             }
