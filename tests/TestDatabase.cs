@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using Melnotro.DxpAppServer.NotificationsCommon;
 using Melnotro.NetConfiguration.Classes;
 using Xunit;
 
@@ -63,6 +65,31 @@ namespace Tests
         {
             Execute("INSERT INTO NTF_FOLLOW (GUID, USERGUID, OBJECTKIND, OBJECTGUID) VALUES (@p0, @p1, 'KIND', @p2)",
                 NewGuid(), userGuid, objectGuid);
+        }
+
+        public static string AddMessage(EventTypeCommon eventType, string objectGuid, string text, DateTime createdAt)
+        {
+            var guid = NewGuid();
+            Execute("INSERT INTO NTF_MESSAGE (GUID, EVENTSOURCEID, CREATEDAT, CREATEDBYGUID, TEXT, OBJECTGUID) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                guid, eventType.GetGuid(), createdAt, NewGuid(), text, objectGuid);
+            return guid;
+        }
+
+        public static string AddNotification(string userGuid, string messageGuid, int messageRead = 0, int emailSent = 1)
+        {
+            var guid = NewGuid();
+            Execute("INSERT INTO NTF_NOTIFICATIONS (GUID, USERGUID, MESSAGEGUID, EMAILSENT, MESSAGEREAD) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                guid, userGuid, messageGuid, emailSent, messageRead);
+            return guid;
+        }
+
+        /// <returns>the id of a new session of the user in the sign-in stand-in's folder</returns>
+        public static string NewSession(string userGuid)
+        {
+            var sessionId = NewGuid();
+            Directory.CreateDirectory(AppsServerConfigWrapper.Instance.IndetityServiceUrl);
+            File.WriteAllText(Path.Combine(AppsServerConfigWrapper.Instance.IndetityServiceUrl, sessionId), userGuid);
+            return sessionId;
         }
 
         /// <returns>the users notified of the message, with EMAILSENT</returns>
