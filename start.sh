@@ -26,7 +26,11 @@ sed -e "s#@RUN@#$RUN#g" -e "s#@PORT@#$PORT#g" host/nginx.conf > $RUN/nginx.conf
 
 [ -f $RUN/nginx.pid ] && kill "$(cat $RUN/nginx.pid)" 2>/dev/null || true
 nginx -c $RUN/nginx.conf
-trap 'kill "$(cat $RUN/nginx.pid)" 2>/dev/null' EXIT
 rm -f $RUN/fastcgi.sock
+fastcgi-mono-server4 /applications=/:$RUN/web /socket=unix:$RUN/fastcgi.sock /printlog=True /loglevels=Standard &
+trap 'kill $! "$(cat $RUN/nginx.pid)" 2>/dev/null' EXIT
+trap exit INT TERM
+# The first request starts the application: Application_Start loads the plugins and the mail loop.
+until curl -sf -o /dev/null http://localhost:$PORT/NotificationsService.asmx; do sleep 1; done
 echo "Serving http://localhost:$PORT/NotificationsService.asmx"
-fastcgi-mono-server4 /applications=/:$RUN/web /socket=unix:$RUN/fastcgi.sock /printlog=True /loglevels=Standard
+wait

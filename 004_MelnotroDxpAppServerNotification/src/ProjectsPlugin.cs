@@ -193,21 +193,21 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin
 			switch (projectEventType)
 			{
 				case ProjectEventType.Create:
-					return EventTypeCommon.DxpProjectCreate;
+					return EventTypeCommon.ProjectCreate;
 				case ProjectEventType.Update:
-					return EventTypeCommon.DxpProjectUpdate;
+					return EventTypeCommon.ProjectUpdate;
 				case ProjectEventType.Delete:
-					return EventTypeCommon.DxpProjectDelete;
+					return EventTypeCommon.ProjectDelete;
 				case ProjectEventType.Fork:
-					return EventTypeCommon.DxpProjectFork;
+					return EventTypeCommon.ProjectCreate;
 				case ProjectEventType.Comment:
-					return EventTypeCommon.MelnotroFreedomCommentCreated;
+					return EventTypeCommon.ProjectComments;
 				case ProjectEventType.AccessRightsGranted:
 				case ProjectEventType.AccessRightsRemoved:
 				case ProjectEventType.AccessRightsRequest:
 				case ProjectEventType.AccessRightsRequestApproved:
 				case ProjectEventType.AccessRightsRequestRejected:
-					return EventTypeCommon.MelnotroFreedomProjectAccessRightsChanged;
+					return EventTypeCommon.ProjectShare;
 				default:
 					throw new Exception(string.Format("Undefined ProjectEventType = {0}", projectEventType));
 			}

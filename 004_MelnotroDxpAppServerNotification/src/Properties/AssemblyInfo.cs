@@ -1,0 +1,3 @@
+using Melnotro.DxpAppServer.NotificationPlugins;
+
+[assembly: NotificationPlugin("ProjectsPlugin", "Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin.ProjectsPlugin")]
