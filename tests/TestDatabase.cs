@@ -92,6 +92,27 @@ namespace Tests
             return sessionId;
         }
 
+        public static void AddMembership(string userGuid, string groupGuid, int active = 1)
+        {
+            Execute("INSERT INTO IDS_GROUPMEMBERSHIP (USERGUID, GROUPGUID, ACTIVE) VALUES (@p0, @p1, @p2)", userGuid, groupGuid, active);
+        }
+
+        /// <returns>the GUID of a new vault item of that folder</returns>
+        public static string AddItem(string hrid, string folderGuid)
+        {
+            var guid = NewGuid();
+            Execute("INSERT INTO ALU_ITEM (GUID, HRID, CONTENTTYPEGUID, FOLDERGUID) VALUES (@p0, @p1, @p2, @p3)", guid, hrid, NewGuid(), folderGuid);
+            return guid;
+        }
+
+        /// <returns>the GUID of a new revision of the item</returns>
+        public static string AddRevision(string itemGuid, string hrid)
+        {
+            var guid = NewGuid();
+            Execute("INSERT INTO ALU_ITEMREVISION (GUID, HRID, ITEMGUID) VALUES (@p0, @p1, @p2)", guid, hrid, itemGuid);
+            return guid;
+        }
+
         /// <returns>the users notified of the message, with EMAILSENT</returns>
         public static Dictionary<string, int> NotifiedUsers(string messageGuid)
         {

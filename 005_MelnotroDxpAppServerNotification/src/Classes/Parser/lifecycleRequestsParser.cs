@@ -68,15 +68,15 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.TasksPlugin.Classes.Parser
             switch (action)
             {
                 case "LifecycleRequestCreate":
-                    return EventTypeCommon.LifecycleRequestCreate;
+                    return EventTypeCommon.LifecycleApprovalRequestCreate;
                 case "LifecycleRequestAssigneeChange":
-                    return EventTypeCommon.LifecycleRequestAssigneeChange;
+                    return EventTypeCommon.LifecycleApprovalRequestAssigneChange;
                 case "LifecycleRequestComplete":
-                    return EventTypeCommon.LifecycleRequestComplete;
+                    return EventTypeCommon.LifecycleApprovalRequestComplete;
                 case "LifecycleRequestReject":
-                    return EventTypeCommon.LifecycleRequestReject;
+                    return EventTypeCommon.LifecycleApprovalRequestReject;
                 case "LifecycleRequestCancel":
-                    return EventTypeCommon.LifecycleRequestCancel;
+                    return EventTypeCommon.LifecycleApprovalRequestCancel;
             }
             // Any action outside the five lifecycle request kinds aborts parsing of the event.
             throw new Exception(string.Format("Unknow action: {0}", action));

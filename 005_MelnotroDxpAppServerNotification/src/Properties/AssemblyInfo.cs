@@ -1,0 +1,3 @@
+using Melnotro.DxpAppServer.NotificationPlugins;
+
+[assembly: NotificationPlugin("TasksPlugin", "Melnotro.DxpAppServer.NotificationPlugins.TasksPlugin.TasksPlugin")]
