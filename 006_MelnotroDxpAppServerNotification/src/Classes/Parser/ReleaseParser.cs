@@ -18,7 +18,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin.Classes.Pa
 
         /// <summary>
         /// Builds the notification for one release event, or returns null. The project check runs
-        /// first, so a revision found on a project is always reported as ReleasedOnProject even if
+        /// first, so a revision found on a project is always reported as ProjectRelease even if
         /// its content type would also match the space case.
         /// </summary>
         public NotificationParams GetNotificationParams(IRepository repository, dynamic contentJson, IPluginParameters pluginParameters)
@@ -120,7 +120,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin.Classes.Pa
             }
 
             // save notification params
-            notifParams.EventKind = (int)NotificationEventKind.ReleasedOnProject;
+            notifParams.EventKind = (int)EventTypeCommon.ProjectRelease;
             // FolderGuid stays empty for project releases; only the space branch sets it.
             notifParams.TargetObjectGuid = targetProject.Guid;
 
@@ -175,7 +175,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin.Classes.Pa
 
                 // save notification params
                 notifParams.FolderGuid = releasedComponentObject.FolderGuid;
-                notifParams.EventKind = (int)NotificationEventKind.ReleasedOnSpace;
+                notifParams.EventKind = (int)EventTypeCommon.ComponentRelease;
                 // The target is the item, while ObjectGuid stays the revision. Both GUIDs are
                 // written into the message below.
                 notifParams.TargetObjectGuid = releasedComponentObjectGuid;

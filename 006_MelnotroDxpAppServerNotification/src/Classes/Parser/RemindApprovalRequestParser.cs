@@ -27,7 +27,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin.Classes.Pa
                 ObjectGuid = contentJson.TaskGuid.Value,
                 AuthorGuid = contentJson.CreatedByGuid.Value,
                 CreatedAt = DateTime.UtcNow,
-                EventKind = (int)NotificationEventKind.ApprovalRequestRemind,
+                EventKind = (int)EventTypeCommon.LifecycleApprovalRequestRemind,
                 SpaceGuid = pluginParameters.Space,
                 MessageText = contentJson.Message.Value
             };
@@ -74,10 +74,11 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin.Classes.Pa
 
         private string GetInsertIntoNotificationsSqlForRemind(string messageGuid, string userGuids, string groupGuids)
         {
-	        // Only Firebird and Oracle are handled; any other configured type throws before
-	        // anything is written.
+	        // Firebird and Postgres share one statement, Oracle has its own; any other configured
+	        // type throws before anything is written.
 	        switch(AppsServerConfigWrapper.Instance.DbType){
                 case NetConfiguration.Classes.DatabaseType.Firebird:
+                case NetConfiguration.Classes.DatabaseType.Postgres:
                     // EMAILSENT is written as 1 when mail sending is off, so these rows are marked
                     // as already mailed; it is 0 when mail is enabled.
                     return string.Format(@"INSERT INTO NTF_NOTIFICATIONS (GUID, USERGUID, MESSAGEGUID, EMAILSENT)
@@ -111,7 +112,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin.Classes.Pa
             task = t as Sdk.DxpAppServer.TasksServiceProxy.TaskLifecycleRequestExt;
             notifParams.TargetObjectGuid = task.ObjectGuid;
             notifParams.ObjectName = task.ObjectHrid;
-            notifParams.EventKind = (int)NotificationEventKind.ApprovalRequestRemind;
+            notifParams.EventKind = (int)EventTypeCommon.LifecycleApprovalRequestRemind;
             // The plain note from the event is replaced here by serialized parameters, and the
             // note is kept inside them as CreatorNote. It must run after the target guid and name
             // are set, because both are read from notifParams.

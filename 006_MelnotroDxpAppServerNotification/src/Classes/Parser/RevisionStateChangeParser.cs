@@ -130,7 +130,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin.Classes.Pa
                 return false;
             }
 
-            notifParams.EventKind = (int)NotificationEventKind.ChangeProjectLC;
+            notifParams.EventKind = (int)EventTypeCommon.ProjectRevisionStateChange;
             notifParams.TargetObjectGuid = project.Guid;
 
             Dictionary<string, string> propertyLinks = new Dictionary<string, string>();
@@ -162,7 +162,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin.Classes.Pa
             // FolderGuid is set only on the item path; on the project path it stays the empty
             // string assigned at construction.
             notifParams.FolderGuid = item.FolderGuid;
-            notifParams.EventKind = (int)NotificationEventKind.ChangeItemRevisionLC;
+            notifParams.EventKind = (int)EventTypeCommon.ComponentRevisionStateChange;
             notifParams.TargetObjectGuid = item.Guid;
 
             Dictionary<string, string> propertyLinks = new Dictionary<string, string>();

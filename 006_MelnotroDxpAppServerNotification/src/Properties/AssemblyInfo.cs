@@ -1,0 +1,3 @@
+using Melnotro.DxpAppServer.NotificationPlugins;
+
+[assembly: NotificationPlugin("VaultEventsPlugin", "Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin.VaultEventsPlugin")]
