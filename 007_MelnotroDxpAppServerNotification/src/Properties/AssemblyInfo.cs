@@ -1,0 +1,3 @@
+using Melnotro.DxpAppServer.NotificationPlugins;
+
+[assembly: NotificationPlugin("VcsPlugin", "Melnotro.DxpAppServer.NotificationPlugins.VcsPlugin.VcsPlugin")]
