@@ -2,6 +2,8 @@
 // message to System.Net.Mail.SmtpClient with the host's default mail settings, so it lands where
 // SMTP mail lands. RegionEndpoint comes from the served AWSSDK.Core.
 using System.Collections.Generic;
+using System.Configuration;
+using System.Net.Configuration;
 using System.Net.Mail;
 using Amazon.SimpleEmail.Model;
 
@@ -21,6 +23,11 @@ namespace Amazon.SimpleEmail
             mailMessage.Body = request.Message.Body.Html.Data;
             using (var client = new SmtpClient())
             {
+                // Mono's SmtpClient takes only the network part of the default mail settings; their
+                // delivery method and pickup folder are applied here.
+                var settings = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                client.DeliveryMethod = settings.DeliveryMethod;
+                client.PickupDirectoryLocation = settings.SpecifiedPickupDirectory.PickupDirectoryLocation;
                 client.Send(mailMessage);
             }
         }

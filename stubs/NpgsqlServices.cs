@@ -58,7 +58,7 @@ namespace Stubs
             }
         }
 
-        public static string ToPostgres(string sql)
+        private static string ToPostgres(string sql)
         {
             sql = sql.Replace("[dbo].", "").Replace("[", "").Replace("]", "")
                 .Replace("cast(1 as bit)", "true").Replace("cast(0 as bit)", "false");

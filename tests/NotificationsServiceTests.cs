@@ -106,6 +106,7 @@ namespace Tests
         public void Dispose()
         {
             AppsServerConfigWrapper.Instance.SmtpSettingsXmlPath = null;
+            AppsServerConfigWrapper.Instance.AmazonAccessKey = null;
         }
 
         private static int EmailSent(string notificationGuid)
@@ -129,6 +130,23 @@ namespace Tests
             Assert.Contains("Project=20Rocket=20properties=20were=20changed", mail);
             var body = Encoding.UTF8.GetString(Convert.FromBase64String(mail.Substring(mail.IndexOf("\r\n\r\n"))));
             Assert.Contains("<p>Hello mailreader Tester,</p><p>Project <a href=\"http://localhost:8080/projectsmanagement/Projects/Details/P-GUID\">Rocket</a> properties were changed.</p>", body);
+        }
+
+        [Fact]
+        public void MailGoesThroughAmazonWhenItsKeysAreSet()
+        {
+            var sesFolder = Path.Combine(Path.GetTempPath(), "notifications-tests", "ses-mail");
+            Directory.CreateDirectory(sesFolder);
+            AppsServerConfigWrapper.Instance.AmazonAccessKey = "key";
+            AppsServerConfigWrapper.Instance.AmazonSecretKey = "secret";
+            var notification = TestDatabase.AddNotification(TestDatabase.AddUser("sesreader"), TestDatabase.AddMessage(EventTypeCommon.ProjectDelete, "P-GUID",
+                NotificationsCommonUtils.SerializeObject(new { ProjectHrid = "Rocket" }), DateTime.UtcNow), emailSent: 0);
+
+            NotificationsManager.SendEmails();
+
+            Assert.Equal(1, EmailSent(notification));
+            Assert.Contains(Directory.GetFiles(sesFolder), m => File.ReadAllText(m).Contains("sesreader@example.com"));
+            Assert.False(Directory.Exists(mailFolder));
         }
 
         [Fact]
