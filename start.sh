@@ -28,7 +28,9 @@ sed -e "s#@RUN@#$RUN#g" -e "s#@PORT@#$PORT#g" host/nginx.conf > $RUN/nginx.conf
 nginx -c $RUN/nginx.conf
 rm -f $RUN/fastcgi.sock
 fastcgi-mono-server4 /applications=/:$RUN/web /socket=unix:$RUN/fastcgi.sock /printlog=True /loglevels=Standard &
-trap 'kill $! "$(cat $RUN/nginx.pid)" 2>/dev/null' EXIT
+# On the way out a change of Web.config ends the application first (Application_End unloads the
+# plugins), then the servers stop.
+trap 'touch $RUN/web/Web.config; sleep 3; kill $! "$(cat $RUN/nginx.pid)" 2>/dev/null' EXIT
 trap exit INT TERM
 # The first request starts the application: Application_Start loads the plugins and the mail loop.
 until curl -sf -o /dev/null http://localhost:$PORT/NotificationsService.asmx; do sleep 1; done

@@ -11,7 +11,7 @@ namespace Tests
     public class ServiceStartTests
     {
         [Fact]
-        public void TheStartLoadsThePluginsFromPluginsAndTheyProcessTheirEvents()
+        public void TheStartLoadsThePluginsThatProcessTheirEventsAndTheStopUnloadsThem()
         {
             TestDatabase.EnsureSystemUser();
             var run = Path.Combine(Path.GetTempPath(), "notifications-tests", "run");
@@ -54,6 +54,7 @@ namespace Tests
                     process.WaitForExit(30000);
                 }
             }
+            Assert.Contains("UnLoadAppDomain with plugin 'ProjectsPlugin': success", File.ReadAllText(Path.Combine(run, "logs", "NotificationsService.log")));
         }
     }
 }
