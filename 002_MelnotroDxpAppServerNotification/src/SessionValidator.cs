@@ -32,6 +32,7 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
 					}
 					catch (Exception)
 					{
+						return TryGetSessionId(client);
 					}
 				}
 				return TryGetSessionId(client);
