@@ -1,3 +1,4 @@
+using System;
 using Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin.Models;
 using Newtonsoft.Json;
 using Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin.Data;
@@ -30,11 +31,6 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin.Classes.Parse
 		AccessRightsRequestApproved,
 		AccessRightsRequestRejected,
 	}
-}
-
-namespace Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin.Classes.Parser
-{
-	using System;
 
 	/// <summary>
 	/// Holds the repository and the strategy that SetStrategy picks for the event type.
