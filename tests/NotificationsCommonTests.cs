@@ -44,6 +44,7 @@ namespace Tests
         {
             Assert.Equal(EventTypeCommon.ProjectDelete, NotificationsCommonUtils.GetEventTypeByGuid(EventTypeCommon.ProjectDelete.GetGuid()));
             Assert.Equal(EventTypeCommon.Root, NotificationsCommonUtils.GetEventTypeByGuid("unknown"));
+            Assert.Equal(EventTypeCommon.ProjectComments, NotificationsCommonUtils.GetEventTypeByGuid(EventTypeCommon.ProjectComments.GetGuid()));
             Assert.Equal(new[]
             {
                 EventTypeCommon.ComponentRevisionStateChange, EventTypeCommon.ComponentRelease, EventTypeCommon.ComponentDelete

@@ -75,7 +75,7 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
 		[EventTypeInfo("5E59CCF3-B58C-49AA-B10C-0B6E7A576E42", "Share", ParentEvent = EventTypeCommon.Project)]
 		ProjectShare,
 
-		[EventTypeInfo("5E59CCF3-B58C-49AA-B10C-0B6E7A576E42", "Comments", ParentEvent = EventTypeCommon.Project)]
+		[EventTypeInfo("2A51337C-ED47-4296-BA6C-5C843A7F7359", "Comments", ParentEvent = EventTypeCommon.Project)]
 		ProjectComments,
 
 		[EventTypeInfo("92DBD1F7-0F25-4CED-8EAA-D0F3D26F62F5", "Votes", ParentEvent = EventTypeCommon.Project)]
