@@ -41,11 +41,13 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
         }
 
         /// <summary>
-        /// Unloads the domains but leaves entries in _plugIns and _plugInsInfo.
+        /// Unloads the domains and forgets their plugins, so LoadAllPlugIns can scan again.
         /// </summary>
         public void UnloadAllPlugins()
         {
             _plugInsInfo.ForEach(UnLoadAppDomain);
+            _plugIns.Clear();
+            _plugInsInfo.Clear();
         }
 
         private void GetAssemblyNames()
@@ -143,9 +145,9 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
             var an = new AssemblyName(args.Name);
 
             // System and Microsoft assemblies are never resolved from the plugin folder; such
-            // requests throw instead.
+            // requests, like those for a file the folder lacks, get null so the runtime falls back.
             if (an.Name.ToUpperInvariant().StartsWith("SYSTEM") || an.Name.ToUpperInvariant().StartsWith("MICROSOFT"))
-                throw new ApplicationException(string.Format("Failed to load {0} assembly!", an.Name));
+                return null;
 
             var path = typeof(LoadAssemblyAttributesProxy).Assembly.CodeBase;
             path = new Uri(path).LocalPath;
@@ -154,8 +156,15 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
             // Resolves to Plugins/<name>.dll in lower case, so the file must sit directly in that
             // folder.
             var assemblyPath = Path.Combine(path.ToLowerInvariant(), an.Name.ToLowerInvariant() + ".dll");
-            Assembly r = Assembly.LoadFrom(assemblyPath);
-            return r;
+            try
+            {
+                Assembly r = Assembly.LoadFrom(assemblyPath);
+                return r;
+            }
+            catch (FileNotFoundException)
+            {
+                return null;
+            }
         }
     }
 }
