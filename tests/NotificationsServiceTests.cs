@@ -36,6 +36,9 @@ namespace Tests
             Assert.True(service.CheckFollowData(session, "A-GUID"));
             Assert.False(service.CheckFollowData(session, "B-GUID"));
             Assert.Single(TestDatabase.Query("SELECT 1 FROM NTF_FOLLOW WHERE USERGUID = @p0", user));
+
+            // A follow that cannot be saved, here a GUID written in braces, longer than the column, is an error.
+            Assert.ThrowsAny<Exception>(() => service.SetFollowData(session, "PROJECT", "{" + TestDatabase.NewGuid() + "}", null));
         }
 
         [Fact]
@@ -60,6 +63,11 @@ namespace Tests
             var hrids = new[] { "Project2", "Project1", "Project0", "Gone" };
             Assert.Equal(hrids, service.GetNotifications(session, ref searchParams).Select(m => hrids.First(m.Text.Contains)));
             Assert.Equal(4, searchParams.TotalCount);
+
+            TestDatabase.AddNotification(user, TestDatabase.AddMessage(EventTypeCommon.ProjectCommits, "P-GUID",
+                NotificationsCommonUtils.SerializeObject(new { ProjectGuid = "P-GUID", ProjectHrid = "Rocket", CommaSeparatedFiles = "Fish & Chips.txt,a<b>.cs" }), start.AddMinutes(5)));
+            searchParams = new NotificationsSearchParams { PageSize = 1 };
+            Assert.EndsWith("<li>Fish &amp; Chips.txt</li><li>a&lt;b&gt;.cs</li></ul>", Assert.Single(service.GetNotifications(session, ref searchParams)).Text);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Net;
 using Melnotro.DxpAppServer.NotificationsCommon;
 using Melnotro.DxpAppServer.NotificationsCommon.Data;
 using Melnotro.DxpAppServer.NotificationsService.Classes.DTO;
@@ -103,6 +104,7 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
             {
                 NLogHelper.Error(string.Format(@"SetFollowData: objectKind='{0}', objectsToAdd='{1}', objectsToDelete='{2}', error:{3}",
                                                objectKind, objectsToAdd, objectsToDelete, NLogHelper.GetExceptionDetails(ex)));
+                throw;
             }
         }
 
@@ -393,7 +395,7 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes
             sb.Append(@"<ul class=""notifications-vcsplugin-filelist"">");
             foreach (string fileName in commaSeparatedFiles.Split(','))
             {
-                sb.Append(string.Format(@"<li>{0}</li>" , fileName));
+                sb.Append(string.Format(@"<li>{0}</li>" , WebUtility.HtmlEncode(fileName)));
             }
             sb.Append(@"</ul>");
             return sb.ToString();

@@ -102,6 +102,7 @@ namespace Melnotro.DxpAppServer.NotificationsService.Classes.Mail
                 templateTextReader.XmlResolver = null;
                 var template = new XslCompiledTransform();
                 template.Load(templateTextReader);
+                templateTextReader.Close();
                 using (var writerStream = new MemoryStream())
                 {
                     var xmlTextWriter = new XmlTextWriter(writerStream, new UnicodeEncoding());
