@@ -26,7 +26,9 @@ namespace Tests
             TestDatabase.AddFollow(secondFollower, project);
             TestDatabase.AddFollow(TestDatabase.AddUser("other"), TestDatabase.NewGuid());
 
-            TestEvents.Process("ProjectsChannel", Event(1, new { GUID = project, HRID = "Rocket", LASTMODIFIEDBYGUID = author, LASTMODIFIEDAT = "2026-12-01T10:00:00" }));
+            // The first event's message fails to save (no author); the next one of the batch is still written.
+            TestEvents.ProcessTogether("ProjectsChannel", Event(1, new { GUID = project, HRID = "Rocket", LASTMODIFIEDBYGUID = (string)null, LASTMODIFIEDAT = "2026-12-01T09:00:00" }),
+                Event(1, new { GUID = project, HRID = "Rocket", LASTMODIFIEDBYGUID = author, LASTMODIFIEDAT = "2026-12-01T10:00:00" }));
 
             var message = Assert.Single(TestDatabase.Query("SELECT GUID, EVENTSOURCEID, TEXT, CREATEDBYGUID FROM NTF_MESSAGE WHERE OBJECTGUID = @p0", project));
             Assert.Equal(EventTypeCommon.ProjectUpdate.GetGuid(), message[1]);

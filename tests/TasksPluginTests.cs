@@ -1,6 +1,7 @@
 using System.Linq;
 using Melnotro.DxpAppServer.NotificationPlugins.TasksPlugin;
 using Melnotro.DxpAppServer.NotificationsCommon;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -36,7 +37,10 @@ namespace Tests
             TestDatabase.AddMembership(user, group);
             TestDatabase.AddMembership(inactive, group, 0);
 
-            TestEvents.Process("TasksChannel", Request("LifecycleRequestCreate", user, group));
+            // The first request's message fails to save (no author); the next one of the batch is still written.
+            var unsaved = JObject.FromObject(Request("LifecycleRequestCreate", user, group));
+            unsaved["CreatedByGuid"] = JValue.CreateNull();
+            TestEvents.ProcessTogether("TasksChannel", unsaved, Request("LifecycleRequestCreate", user, group));
 
             var message = Assert.Single(TestDatabase.Query("SELECT EVENTSOURCEID, TEXT FROM NTF_MESSAGE WHERE OBJECTGUID = @p0", revision));
             Assert.Equal(EventTypeCommon.LifecycleApprovalRequestCreate.GetGuid(), message[0]);

@@ -109,11 +109,14 @@ namespace Tests
         [Fact]
         public void ADeleteIsAComponentDeleteForTheFollowersOfTheItemAndItsFolder()
         {
-            TestEvents.Process("VaultChannel", new
+            object Delete(string by) => new
             {
                 EventName = "Delete",
-                Item = new { GUID = item, HRID = "ITEM-1", FolderGUID = folder, ItemRevisionGUID = revision, ItemRevisionHRID = "ITEM-1-REV-2", LastModifiedByGUID = author, LastModifiedAt = "2026-12-01T10:00:00" }
-            });
+                Item = new { GUID = item, HRID = "ITEM-1", FolderGUID = folder, ItemRevisionGUID = revision, ItemRevisionHRID = "ITEM-1-REV-2", LastModifiedByGUID = by, LastModifiedAt = "2026-12-01T10:00:00" }
+            };
+
+            // The first delete's message fails to save (no author); the next one of the batch is still written.
+            TestEvents.ProcessTogether("VaultChannel", Delete(null), Delete(author));
 
             var message = MessageAbout(item);
             Assert.Equal(EventTypeCommon.ComponentDelete.GetGuid(), message.EventSourceId);

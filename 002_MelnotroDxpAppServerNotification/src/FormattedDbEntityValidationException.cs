@@ -39,7 +39,7 @@ namespace Melnotro.DxpAppServer.NotificationsCommon
                         {
                             sb.AppendLine(string.Format("-- Property: \"{0}\", Value: \"{1}\", Error: \"{2}\"",
                                 ve.PropertyName,
-                                eve.Entry.CurrentValues.GetValue<object>(ve.PropertyName),
+                                eve.Entry.Property(ve.PropertyName).CurrentValue,
                                 ve.ErrorMessage));
                         }
                     }

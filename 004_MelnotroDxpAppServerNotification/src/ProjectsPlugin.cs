@@ -134,7 +134,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin
 										{
 											// Takes the unsaved message back out of the context so
 											// the next event's SaveChanges does not retry it.
-											if (dataContext.Messages.FirstOrDefault(m => m.Guid == newMessage.Guid) != null)
+											if (dataContext.Messages.Local.FirstOrDefault(m => m.Guid == newMessage.Guid) != null)
 												dataContext.Messages.Remove(newMessage);
 											throw;
 										}

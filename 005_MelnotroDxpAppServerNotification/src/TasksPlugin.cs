@@ -167,7 +167,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.TasksPlugin
                                             // to insert it again. The rethrow sends the error to
                                             // the per-event handlers below, so the loop goes on
                                             // with the next event.
-                                            if (dbContext.Messages.FirstOrDefault(m => m.Guid == newMessage.Guid) != null)
+                                            if (dbContext.Messages.Local.FirstOrDefault(m => m.Guid == newMessage.Guid) != null)
                                             {
                                                 dbContext.Messages.Remove(newMessage);
                                                 dbContext.SaveChanges();

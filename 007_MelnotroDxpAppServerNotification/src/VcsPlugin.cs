@@ -147,10 +147,10 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VcsPlugin
                                     catch (Exception)
                                     {
                                         // On a failed save the new message is detached from the
-                                        // context if it was stored, so the failed entity is not
+                                        // context if it is still tracked, so the failed entity is not
                                         // saved again when the same context handles the next
                                         // event.
-                                        if (dataContext.Messages.FirstOrDefault(m => m.Guid == newMessage.Guid) != null)
+                                        if (dataContext.Messages.Local.FirstOrDefault(m => m.Guid == newMessage.Guid) != null)
                                             dataContext.Messages.Remove(newMessage);
                                         throw;
                                     }
