@@ -20,6 +20,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin
 		private const string ObjectKind = "59DDB15E-221A-11E4-8393-12313D23ED0D";
 		private const string ChannelName = "ProjectsChannel";
 		private const string ListenerName = "NotifProjectsPluginListener";
+		private CancellationTokenSource cancellationTokenSource;
 
 		public ProjectsPlugin(IPluginParameters pluginParameters):base(pluginParameters)
 		{
@@ -53,7 +54,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin
 				EdsClient.SessionID = SessionValidator.GetSessionId();
 				EdsClient.RegisterEventChannel(ChannelName);
 				EdsClient.RegisterEventListener(ListenerName, new List<string> { ChannelName });
-				var cancellationTokenSource = new CancellationTokenSource();
+				cancellationTokenSource = new CancellationTokenSource();
 				// The interval comes from configuration and is parsed with int.Parse, so a missing
 				// or non-numeric value throws here and Initialize rethrows it.
 				PeriodicTaskFactory.Start(ReadEventsAction, int.Parse(AppsServerConfigWrapper.Instance.CheckNotificationsIntervalInMs), 0, -1, -1, true, cancellationTokenSource.Token);
@@ -69,6 +70,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.ProjectsPlugin
 		public override void Shutdown()
 		{		
 			NLogHelper.Trace("Shutdown...");
+			cancellationTokenSource.Cancel();
 		}
 
 		private void ReadEventsAction()

@@ -19,6 +19,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.TasksPlugin
     {
         private const string ChannelName = "TasksChannel";
         private const string ListenerName = "NotifTasksPluginListener";
+        private CancellationTokenSource tokenSource;
 
         public TasksPlugin(IPluginParameters pluginParameters) : base(pluginParameters)
         {
@@ -51,7 +52,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.TasksPlugin
                 EdsClient.SessionID = SessionValidator.GetSessionId();
                 EdsClient.RegisterEventChannel(ChannelName);
                 EdsClient.RegisterEventListener(ListenerName, new List<string> {ChannelName});
-                var tokenSource = new CancellationTokenSource();
+                tokenSource = new CancellationTokenSource();
                 // The interval comes from configuration in milliseconds; int.Parse throws on a
                 // missing or non-numeric value, which the catch below logs and rethrows, so
                 // Initialize fails.
@@ -74,6 +75,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.TasksPlugin
         public override void Shutdown()
         {
             Console.WriteLine("Shutdown...");
+            tokenSource.Cancel();
         }
 
         private void ReadEventsAction()

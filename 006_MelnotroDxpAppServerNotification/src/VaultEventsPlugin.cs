@@ -19,6 +19,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin
 	{
 		private const string ChannelName = "VaultChannel";
 		private const string ListenerName = "NotifVaultEventsPluginListener";
+		private CancellationTokenSource cancellationTokenSource;
 
 		public VaultEventsPlugin(IPluginParameters pluginParameters) : base(pluginParameters)
 		{
@@ -48,7 +49,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin
 				EdsClient.SessionID = SessionValidator.GetSessionId();
 				EdsClient.RegisterEventChannel(ChannelName);
 				EdsClient.RegisterEventListener(ListenerName, new List<string> { ChannelName });
-				var cancellationTokenSource = new CancellationTokenSource();
+				cancellationTokenSource = new CancellationTokenSource();
 				PeriodicTaskFactory.Start(ReadEventsAction, int.Parse(AppsServerConfigWrapper.Instance.CheckNotificationsIntervalInMs), 0, -1, -1, true, cancellationTokenSource.Token);
 				NLogHelper.Trace("Initialized");
 			}
@@ -62,6 +63,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VaultEventsPlugin
 		public override void Shutdown()
 		{
 			NLogHelper.Trace("Shutdown...");
+			cancellationTokenSource.Cancel();
 		}
 
 		private void ReadEventsAction()

@@ -19,6 +19,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VcsPlugin
     {
         private const string ChannelName = "svn";
         private const string ListenerName = "NotifVcsPluginListener";
+        private CancellationTokenSource cancelationTokenSource;
 
         public VcsPlugin(IPluginParameters pluginParameters) : base(pluginParameters)
         {
@@ -39,6 +40,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VcsPlugin
         public override void Shutdown()
         {
             Console.WriteLine("Shutdown...");
+            cancelationTokenSource.Cancel();
         }
 
         public override void Initialize()
@@ -54,7 +56,7 @@ namespace Melnotro.DxpAppServer.NotificationPlugins.VcsPlugin
                 EdsClient.RegisterEventListener(ListenerName, new List<string> { ChannelName });
 
                 // Dedicated Task for read
-                var cancelationTokenSource = new CancellationTokenSource();
+                cancelationTokenSource = new CancellationTokenSource();
                 // The read runs on a periodic task with the configured interval in milliseconds; a
                 // value that is not an integer makes int.Parse throw, and Initialize logs and
                 // rethrows it.
